@@ -346,14 +346,12 @@ namespace Mars.quariVia.Ps.Camera
             Marshal.Copy(responseData, filedata, 0, latest.fileSize);
             Marshal.FreeHGlobal(responseData);
 
-            // The camera copy is deleted before the local file is written, so a failure while
-            // writing loses the image.
-            removeFile(latest.handle);
-
             using (BinaryWriter fout = new BinaryWriter(File.Open(outputFileName, FileMode.Create)))
             {
                 fout.Write(filedata);
             }
+
+            removeFile(latest.handle);
         }
 
         public void OpenSession()

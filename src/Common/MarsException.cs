@@ -1,0 +1,9 @@
+using System;
+
+namespace Mars.Common.Exceptions
+{
+    public class MarsException : Exception
+    {
+        public MarsException(string msg) : base(msg) { }
+    }
+}
