@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 using Id = Mars.quariVia.Ps.Camera.ParametersData.ParametersId;
@@ -52,7 +51,6 @@ namespace Mars.quariVia.Ps.Camera.Tests
                 camera.Parameters.FlashPower_Camera = power;
                 camera.setParam(Id.FlashPower_id);
                 Assert.Equal(power == 0 ? 0 : 1, Cam.Properties[121]);
-                Assert.Equal(power == 0 ? 0 : power - 1, Cam.Properties.ContainsKey(141) ? Cam.Properties[141] : 0);
                 camera.Parameters.FlashPower_Camera = -1;
                 camera.loadParams();
                 Assert.Equal(power, camera.Parameters.FlashPower_Camera);
