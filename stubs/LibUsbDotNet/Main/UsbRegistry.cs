@@ -8,7 +8,7 @@ namespace LibUsbDotNet.Main
 {
     public abstract class UsbRegistry
     {
-        static int plugCount;
+        static int deviceCount;
 
         readonly Queue<byte[]> toHost = new Queue<byte[]>();
         int headSent;
@@ -26,7 +26,7 @@ namespace LibUsbDotNet.Main
         {
             Vid = vid;
             Pid = pid;
-            SymbolicName = string.Format(@"\\?\usb#vid_{0:x4}&pid_{1:x4}#{2}", vid, pid, ++plugCount);
+            SymbolicName = string.Format(@"\\?\usb#vid_{0:x4}&pid_{1:x4}#{2}", vid, pid, ++deviceCount);
         }
 
         public bool Open(out UsbDevice usbDevice)
