@@ -1187,10 +1187,10 @@ namespace Mars.quariVia.Ps.Camera
 
             ushort responseCode;
             IntPtr responseParams = Marshal.AllocHGlobal(5 * sizeof(UInt32));
-            // A raw frame is 1.5 bytes per pixel (6 bytes per 4 pixels). Example: 720x240 gives
-            // 259200 bytes; 256 extra bytes are reserved for any data the camera sends beyond
-            // that.
-            uint dataLen = videoSettings.live_image_width * videoSettings.live_image_height * 6 / 4;
+            // A raw frame is 1.5 bytes per pixel (6 bytes per 4 pixels), rows as wide as the buffer
+            // width. Example: 720x240 gives 259200 bytes; 256 extra bytes are reserved for any data
+            // the camera sends beyond that.
+            uint dataLen = videoSettings.live_image_buffer_width * videoSettings.live_image_height * 6 / 4;
             uint maxDataLen = dataLen + 256;
             IntPtr responseData = Marshal.AllocHGlobal((Int32)maxDataLen);
             UInt32[] arg = { 1, PTP_OC_GetLivePreview, dataLen };
@@ -1290,8 +1290,11 @@ namespace Mars.quariVia.Ps.Camera
             int dstWidth = (int)Math.Round(vs.bitmap_height * 1.33333333 * pic_size_factor);
             int dstHeight = (int)(vs.bitmap_height * pic_size_factor);
             Bitmap resized_bitmap = new Bitmap(dstWidth, dstHeight, PixelFormat.Format24bppRgb);
-            Graphics g = Graphics.FromImage(resized_bitmap);
-            g.DrawImage(screen_bitmap, 0, 0, resized_bitmap.Width, resized_bitmap.Height);
+            using (Graphics g = Graphics.FromImage(resized_bitmap))
+            {
+                g.DrawImage(screen_bitmap, 0, 0, resized_bitmap.Width, resized_bitmap.Height);
+            }
+            screen_bitmap.Dispose();
             return resized_bitmap;
         }
     }

@@ -6,9 +6,12 @@ namespace Mars.quariVia.Ps.Camera.Tests
 {
     public class LivePreviewTests : CameraTest
     {
-        [Fact]
-        public void LivePreviewShowsTheScene()
+        [Theory]
+        [InlineData(720)]
+        [InlineData(736)]
+        public void LivePreviewShowsTheScene(int bufferWidth)
         {
+            Cam.LiveBufferWidth = bufferWidth;
             Color left = Color.FromArgb(200, 40, 40), right = Color.FromArgb(30, 90, 220);
             using (var g = Graphics.FromImage(Cam.Scene))
             {

@@ -44,6 +44,7 @@ namespace LibUsbDotNet.StandIn
         public bool RefuseVBat;
         public int PressedButtons;
         public Bitmap Scene = new Bitmap(640, 480);
+        public int LiveBufferWidth = LiveWidth;
         public string PSmVersion = "PSm 1.0", FirmwareVersion = "1.00A";
 
         uint nextHandle = 1;
@@ -162,7 +163,7 @@ namespace LibUsbDotNet.StandIn
                     data = Frame((int)p[2]);
                     break;
                 case VideoSettings:
-                    data = Ints(LiveWidth, LiveHeight, LiveWidth, LiveHeight);
+                    data = Ints(LiveWidth, LiveHeight, LiveBufferWidth, LiveHeight);
                     break;
                 case GetProperty:
                     Properties.TryGetValue(p[1], out value);
@@ -281,14 +282,19 @@ namespace LibUsbDotNet.StandIn
 
         /// <summary>
         /// A live-view frame of LiveWidth x LiveHeight pixels sampled from the scene, 6 bytes for 4
-        /// pixels: U, Y0, V, Y1, Y2, Y3, with U and V signed and shared by the four.
+        /// pixels: U, Y0, V, Y1, Y2, Y3, with U and V signed and shared by the four. Each row holds
+        /// LiveBufferWidth pixels; those beyond LiveWidth are padding, left 0.
         /// </summary>
         byte[] Frame(int length)
         {
             var frame = new byte[length];
-            for (int g = 0; g + 6 <= length && g / 6 * 4 < LiveWidth * LiveHeight; g += 6)
+            for (int g = 0; g + 6 <= length && g / 6 * 4 < LiveBufferWidth * LiveHeight; g += 6)
             {
-                int x = g / 6 * 4 % LiveWidth, y = g / 6 * 4 / LiveWidth;
+                int x = g / 6 * 4 % LiveBufferWidth, y = g / 6 * 4 / LiveBufferWidth;
+                if (x >= LiveWidth)
+                {
+                    continue;
+                }
                 double u = 0, v = 0;
                 for (int k = 0; k < 4; k++)
                 {
