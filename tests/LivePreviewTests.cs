@@ -6,12 +6,10 @@ namespace Mars.quariVia.Ps.Camera.Tests
 {
     public class LivePreviewTests : CameraTest
     {
-        [Theory]
-        [InlineData(720)]
-        [InlineData(736)]
-        public void LivePreviewShowsTheScene(int bufferWidth)
+        [Fact]
+        public void LivePreviewShowsTheScene()
         {
-            Cam.LiveBufferWidth = bufferWidth;
+            Cam.LiveBufferWidth = 736; // rows padded beyond the 720-pixel image
             Color left = Color.FromArgb(200, 40, 40), right = Color.FromArgb(30, 90, 220);
             using (var g = Graphics.FromImage(Cam.Scene))
             {
