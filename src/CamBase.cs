@@ -1234,12 +1234,12 @@ namespace Mars.quariVia.Ps.Camera
         /// </summary>
         protected unsafe void yuvToRgb(UInt32 y, int u, int v, byte* p)
         {
-            int tYPrimeCacheEntry = (int)y << 12;
+            int scaledY = (int)y << 12;
             u = (sbyte)u;
             v = (sbyte)v;
-            *p++ = clip((tYPrimeCacheEntry + (u * 7258) + 2048) >> 12); // blue
-            *p++ = clip((tYPrimeCacheEntry - (u * 1411) - (v * 2925) + 2048) >> 12); // green
-            *p++ = clip((tYPrimeCacheEntry + (v * 5743) + 2048) >> 12); // red
+            *p++ = clip((scaledY + (u * 7258) + 2048) >> 12); // blue
+            *p++ = clip((scaledY - (u * 1411) - (v * 2925) + 2048) >> 12); // green
+            *p++ = clip((scaledY + (v * 5743) + 2048) >> 12); // red
         }
 
         /// <summary>
