@@ -1071,7 +1071,6 @@ namespace Mars.quariVia.Ps.Camera
 
             Log.Debug("getCamLogLU: GetObjectHandles");
             var handles = GetObjectHandles();
-            var fileInfos = new List<FileInfo>();
             var info = default(FileInfo);
             var ok = false;
             foreach (var handle in handles)
