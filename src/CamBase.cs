@@ -1135,8 +1135,8 @@ namespace Mars.quariVia.Ps.Camera
         /// <summary>
         /// Start at all-ones so the first settings read always counts as a change and gets logged.
         /// </summary>
-        UInt32 prev_preview_width = 0xFFFFFFFF;
-        UInt32 prev_preview_height = 0xFFFFFFFF;
+        UInt32 prev_preview_width = UInt32.MaxValue;
+        UInt32 prev_preview_height = UInt32.MaxValue;
 
         public bool isAlive()
         {
